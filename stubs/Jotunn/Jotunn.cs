@@ -1,7 +1,6 @@
 // Stand-in for the Jotunn modding library (not served here): its id, the Hammer's table name, custom
 // build categories and the register of custom pieces. Placing pieces on tables is left to the
 // plug-in, which does it itself.
-using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
 using UnityEngine;
@@ -87,8 +86,7 @@ namespace Jotunn.Managers
         // The build table of the ObjectDB item of that name, or null.
         public PieceTable GetPieceTable(string name)
         {
-            if (ObjectDB.instance == null) throw new InvalidOperationException("ObjectDB is not loaded.");
-            GameObject item = ObjectDB.instance.GetItemPrefab(name);
+            GameObject item = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
             ItemDrop itemDrop = item != null ? item.GetComponent<ItemDrop>() : null;
             return itemDrop != null ? itemDrop.m_itemData.m_shared.m_buildPieces : null;
         }

@@ -3,7 +3,6 @@
 // bundle assets are in no scene and never run them.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -23,11 +22,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-
-        public bool activeSelf
-        {
-            get { return m_activeSelf; }
-        }
 
         public bool activeInHierarchy
         {

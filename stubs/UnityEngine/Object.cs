@@ -82,11 +82,6 @@ namespace UnityEngine
         {
             return m_instanceId;
         }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().Name + ")";
-        }
     }
 
     public static class Resources
