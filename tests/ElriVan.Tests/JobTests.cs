@@ -125,7 +125,7 @@ namespace ElriVan.Tests
                 session.World.StartAll();
                 PieceTable table = session.World.HammerTable;
                 int index = table.m_categories.IndexOf(PieceManager.Instance.GetPieceCategory("Syrino").Value);
-                Assert.Equal(VanillaCategoryCount, index);
+                Assert.Equal(Host.VanillaWorld.GameCategories.Length, index);
                 Assert.Equal("$jotunn_cat_syrino", table.m_categoryLabels[index]);
 
                 GameObject[] tabs = Hud.instance.m_pieceCategoryTabs;
@@ -135,8 +135,6 @@ namespace ElriVan.Tests
                 Assert.NotNull(tabs[index].GetComponent<UIInputHandler>().m_onLeftDown);
             }
         }
-
-        private static readonly int VanillaCategoryCount = Host.VanillaWorld.GameCategories.Length;
 
         [Fact]
         public void MaterialFix_SwapsTheDummyForTheGamesShaderKeepingItsValues_AndCollectsNothingOnADedicatedServer()
