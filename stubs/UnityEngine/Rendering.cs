@@ -93,7 +93,14 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        public Shader shader { get; set; }
+        private Shader m_shader;
+
+        // As in Unity, a new shader drops a custom queue: the material then uses the shader's own.
+        public Shader shader
+        {
+            get { return m_shader; }
+            set { m_shader = value; m_renderQueue = -1; }
+        }
 
         // -1 means the shader's own queue, which is what is read back then.
         public int renderQueue
