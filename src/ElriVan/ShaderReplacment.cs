@@ -1101,9 +1101,10 @@ namespace ElriVan
 
             // Some dummies carry custom queues such as 2000; strict cutout
             // materials use -1.
-            if (material.renderQueue != -1)
+            int queueBefore = material.renderQueue;
+            material.renderQueue = -1;
+            if (material.renderQueue != queueBefore)
             {
-                material.renderQueue = -1;
                 changed = true;
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using ElriVan;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -113,6 +114,33 @@ namespace ElriVan.Tests
             Assert.Equal(0.2f, kept.GetColor("_Color").r);
             Assert.Equal(ShaderReplacment.fallbackCutoff, noCutoff.GetFloat("_Cutoff"));
             Assert.Equal(3000, piece.renderQueue);
+        }
+
+        [Fact]
+        public void StrictCutout_ARunThatChangesNothingCountsNoRepair()
+        {
+            LiveShader("Custom/Vegetation", 2450, CutoutProperties);
+            Material moss = Dummy("Brivovel/Vegetation", CutoutProperties);
+            moss.SetFloat("_Cutoff", 0.35f);
+            Collect(moss);
+            ShaderReplacment.ForceRefreshAndRunMaterialFix();
+
+            // The counters are only reported in the debug log.
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            ShaderReplacment.debug = true;
+            try
+            {
+                ShaderReplacment.RunMaterialFix();
+            }
+            finally
+            {
+                ShaderReplacment.debug = false;
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("alreadyExact=1, cutoutRepairs=0,", log.ToString());
         }
     }
 }
