@@ -285,25 +285,28 @@ public class ModResourceLoader
             return null;
         }
 
-        // The stream is disposed when the block ends, after LoadFromStream has returned.
-        using (Stream stream = exec.GetManifestResourceStream(resourcePath))
+        // The stream stays open while the bundle lives, because the bundle reads its assets from
+        // it when they are loaded. It is disposed only when no bundle was made from it.
+        Stream stream = exec.GetManifestResourceStream(resourcePath);
+        if (stream == null)
         {
-            if (stream == null)
+            if (Launch.Log != null)
             {
-                if (Launch.Log != null)
-                {
-                    Launch.Log.LogError("Could not open embedded AssetBundle resource: " + resourcePath);
-                }
-                return null;
+                Launch.Log.LogError("Could not open embedded AssetBundle resource: " + resourcePath);
             }
+            return null;
+        }
 
-            AssetBundle bundle = AssetBundle.LoadFromStream(stream);
-            if (bundle == null && Launch.Log != null)
+        AssetBundle bundle = AssetBundle.LoadFromStream(stream);
+        if (bundle == null)
+        {
+            stream.Dispose();
+            if (Launch.Log != null)
             {
                 Launch.Log.LogError("AssetBundle.LoadFromStream returned null for: " + resourcePath);
             }
-            return bundle;
         }
+        return bundle;
     }
 
     #endregion

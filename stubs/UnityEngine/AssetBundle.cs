@@ -14,23 +14,27 @@ namespace UnityEngine
 {
     public sealed class AssetBundle : Object
     {
-        // Asset paths match regardless of case, as in Unity.
+        // Asset paths match regardless of case, as in Unity. A prefab maps to null until it is read.
         private readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Material> m_materials = new Dictionary<string, Material>();
+        // As in Unity, the bundle does not own the stream: it reads a prefab from it when LoadAsset
+        // first asks for it, so the stream must stay open while the bundle is used.
+        private Stream m_stream;
 
         // Returns null, with an error logged, when the data cannot be read.
         public static AssetBundle LoadFromStream(Stream stream)
         {
-            var bundle = new AssetBundle();
+            var bundle = new AssetBundle { m_stream = stream };
             var shaders = new Dictionary<string, Shader>();
-            var materials = new Dictionary<string, Material>();
-            using (var reader = new StreamReader(stream))
+            var materials = bundle.m_materials;
+            using (var reader = new StreamReader(stream, leaveOpen: true))
             {
                 string line;
                 int lineNumber = 0;
                 while ((line = reader.ReadLine()) != null)
                 {
                     lineNumber++;
-                    string[] tokens = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] tokens = Tokens(line);
                     if (tokens.Length == 0 || tokens[0].StartsWith("#")) continue;
                     try
                     {
@@ -43,7 +47,7 @@ namespace UnityEngine
                                 materials.Add(tokens[1], ReadMaterial(tokens, shaders));
                                 break;
                             case "prefab":
-                                bundle.m_assets.Add(tokens[1], ReadPrefab(tokens, materials));
+                                bundle.m_assets.Add(tokens[1], null);
                                 break;
                             default:
                                 throw new FormatException("unknown asset kind '" + tokens[0] + "'");
@@ -62,7 +66,31 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object
         {
             Object asset;
-            return m_assets.TryGetValue(name, out asset) ? asset as T : null;
+            if (!m_assets.TryGetValue(name, out asset)) return null;
+            if (asset == null) m_assets[name] = asset = ReadPrefab(FindPrefabLine(name), m_materials);
+            return asset as T;
+        }
+
+        private static string[] Tokens(string line)
+        {
+            return line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        // Reads the stream again from its start, up to the prefab's line.
+        private string[] FindPrefabLine(string path)
+        {
+            m_stream.Position = 0;
+            using (var reader = new StreamReader(m_stream, leaveOpen: true))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string[] tokens = Tokens(line);
+                    if (tokens.Length > 1 && tokens[0] == "prefab" && string.Equals(tokens[1], path, StringComparison.OrdinalIgnoreCase))
+                        return tokens;
+                }
+            }
+            throw new FormatException("prefab '" + path + "' is no longer in the stream");
         }
 
         private static Shader ReadShader(string[] tokens)
