@@ -80,10 +80,9 @@ internal static class PieceMetadataCompat
 
     private static Piece.UsageTagFlags InferUsageTags(Piece piece, string prefabName)
     {
-        // Building and Structure are always included, so every inferred result is non-empty.
-        Piece.UsageTagFlags flags = UsageFromClassicCategory(piece.m_category) |
-                                    Piece.UsageTagFlags.Building |
-                                    Piece.UsageTagFlags.Structure;
+        // Building and Structure come only from the category and the structural names below, so a
+        // piece that matches nothing is left to the Craftpiece fallback in Apply.
+        Piece.UsageTagFlags flags = UsageFromClassicCategory(piece.m_category);
         // The prefab name is preferred over the piece name. Matching is ordinal on lowercase text,
         // so needles must be lowercase.
         string name = (prefabName ?? piece.name ?? string.Empty).ToLowerInvariant();
@@ -150,8 +149,7 @@ internal static class PieceMetadataCompat
             case Piece.PieceCategory.Food:                return Piece.UsageTagFlags.FoodStation;
             case Piece.PieceCategory.Meads:               return Piece.UsageTagFlags.MeadSheet;
             case Piece.PieceCategory.Misc:                return Piece.UsageTagFlags.Craftpiece;
-            // Unlisted categories add nothing here, and Building and Structure still come from the
-            // caller.
+            // Unlisted categories, such as a custom one, add nothing here.
             default:                                      return Piece.UsageTagFlags.None;
         }
     }

@@ -29,7 +29,7 @@ namespace ElriVan.Tests
         }
 
         [Fact]
-        public void UsageTags_AreInferredFromTheNameAndCategory_AndKeepThoseSet()
+        public void UsageTags_AreInferredFromTheNameAndCategory_KeepThoseSet_AndFallBackToCraftpiece()
         {
             var prefab = new GameObject("piece");
             Piece piece = prefab.AddComponent<Piece>();
@@ -39,8 +39,7 @@ namespace ElriVan.Tests
 
             PieceMetadataCompat.Apply(piece, "piece_Stone_Stair_Door_torch");
             Piece.UsageTagFlags expected = Piece.UsageTagFlags.Seasonal | Piece.UsageTagFlags.Craftpiece |
-                Piece.UsageTagFlags.Building | Piece.UsageTagFlags.Structure | Piece.UsageTagFlags.Stairs |
-                Piece.UsageTagFlags.Door | Piece.UsageTagFlags.Light;
+                Piece.UsageTagFlags.Stairs | Piece.UsageTagFlags.Door | Piece.UsageTagFlags.Light;
             Assert.Equal(expected, piece.m_usage);
             Assert.Empty(piece.m_resources);
 
@@ -49,6 +48,11 @@ namespace ElriVan.Tests
             PieceMetadataCompat.Apply(piece, "piece_cave_new_deeproom_roof");
             Assert.Equal(Piece.UsageTagFlags.Comfort | Piece.UsageTagFlags.Building | Piece.UsageTagFlags.Structure |
                 Piece.UsageTagFlags.Roof, piece.m_usage);
+
+            piece.m_usage = Piece.UsageTagFlags.None;
+            piece.m_category = PieceManager.Instance.AddPieceCategory(SyrinoBuildMenuCompat.CategoryName);
+            PieceMetadataCompat.Apply(piece, "piece_skull_totem");
+            Assert.Equal(Piece.UsageTagFlags.Craftpiece, piece.m_usage);
             Object.Destroy(prefab);
         }
     }
