@@ -29,8 +29,8 @@ namespace ElriVan
 
         /// <summary>
         /// Looks the category up by name first and adds it only when it is missing, so repeated
-        /// calls give the same id. Any exception returns the caller's fallback and leaves the cache
-        /// as it was.
+        /// calls give the same id. Any exception returns the caller's fallback and clears the cached
+        /// flag, so callers do not take the fallback as the resolved category.
         /// </summary>
         internal static Piece.PieceCategory GetOrCreateSyrinoCategory(Piece.PieceCategory fallback)
         {
@@ -46,6 +46,7 @@ namespace ElriVan
             }
             catch (Exception ex)
             {
+                _hasCachedCategory = false;
                 if (Launch.Log != null)
                     Launch.Log.LogError("Jotunn Syrino category registration failed: " + ex);
                 return fallback;

@@ -56,8 +56,8 @@ namespace ElriVan
                 }
 
                 // A piece Jotunn already holds under this name is adopted only when it is the same
-                // prefab object. A different prefab with the same name counts as failed and is
-                // left untouched.
+                // prefab object. A different prefab with the same name counts as failed, is left
+                // untouched, and its name is removed so a later call reports it again.
                 CustomPiece existing = PieceManager.Instance.GetPiece(prefab.name);
                 if (existing != null)
                 {
@@ -70,6 +70,7 @@ namespace ElriVan
                     else
                     {
                         failed++;
+                        RegisteredNames.Remove(prefab.name);
                         if (Launch.Log != null)
                             Launch.Log.LogError("Jotunn already owns a different prefab named '" + prefab.name + "'. Syrino piece was not registered.");
                     }
