@@ -8,10 +8,10 @@ using UnityEngine.SceneManagement;
 namespace ElriVan
 {
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-    [BepInDependency(Jotunn.Main.ModGuid, "2.30.1")]
-    [BepInDependency("Azumatt.LegacyBuildMenu", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.maxsch.valheim.HammerTime", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("SyrinoCurrency.rwc", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Jotunn.Main.ModGuid, SyrinoBuildMenuCompat.MinimumJotunnVersion)]
+    [BepInDependency(SyrinoBuildMenuCompat.LegacyBuildMenuGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(SyrinoBuildMenuCompat.HammerTimeGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(SyrinoCurrencyCompat.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Launch : BaseUnityPlugin
     {
         public const string PluginGUID = "brivovel.beldevio.ElriVan";
@@ -62,7 +62,7 @@ namespace ElriVan
                 Log.LogError("Harmony patch registration failed: " + ex);
             }
 
-            Log.LogInfo("ElriVan 1.1.9 loaded with " + BuildPieceList.Definitions.Length + " configurable build pieces.");
+            Log.LogInfo(PluginName + " " + PluginVersion + " loaded with " + BuildPieceList.Definitions.Length + " configurable build pieces.");
         }
 
         private void OnDestroy()

@@ -21,8 +21,7 @@ namespace ElriVan
             if (prefabs == null)
                 return;
 
-            // Uses the same category name string as SyrinoBuildMenuCompat.CategoryName.
-            Piece.PieceCategory category = PieceManager.Instance.AddPieceCategory("Syrino");
+            Piece.PieceCategory category = PieceManager.Instance.AddPieceCategory(SyrinoBuildMenuCompat.CategoryName);
             int added = 0, already = 0, skipped = 0, failed = 0;
 
             for (int i = 0; i < prefabs.Count; i++)
@@ -64,7 +63,7 @@ namespace ElriVan
                     if (ReferenceEquals(existing.PiecePrefab, prefab))
                     {
                         existing.PieceTable = PieceTables.Hammer;
-                        existing.Category = "Syrino";
+                        existing.Category = SyrinoBuildMenuCompat.CategoryName;
                         already++;
                     }
                     else
@@ -80,7 +79,7 @@ namespace ElriVan
                 try
                 {
                     CustomPiece custom = new CustomPiece(prefab, PieceTables.Hammer, fixReference: false);
-                    custom.Category = "Syrino";
+                    custom.Category = SyrinoBuildMenuCompat.CategoryName;
                     custom.Usage = null;
 
                     if (PieceManager.Instance.AddPiece(custom))
