@@ -115,19 +115,18 @@ namespace ElriVan
     /// </summary>
     internal static class ServerSyncBridge
     {
-        private static object _syncObject;
+        private static ServerSync.ConfigSync _sync;
 
         internal static void Initialize(string pluginGuid, string displayName, string version)
         {
             // The minimum required version equals the current version, so peers running an older
             // version are not accepted.
-            var sync = new ServerSync.ConfigSync(pluginGuid)
+            _sync = new ServerSync.ConfigSync(pluginGuid)
             {
                 DisplayName = displayName,
                 CurrentVersion = version,
                 MinimumRequiredVersion = version
             };
-            _syncObject = sync;
         }
 
         internal static void AddLockingConfigEntry(ConfigEntry<bool> entry)
@@ -145,16 +144,15 @@ namespace ElriVan
         internal static void Reset()
         {
             // After this, any Add call throws until Initialize runs again.
-            _syncObject = null;
+            _sync = null;
         }
 
         private static ServerSync.ConfigSync GetSync()
         {
-            var sync = _syncObject as ServerSync.ConfigSync;
-            if (sync == null)
+            if (_sync == null)
                 throw new InvalidOperationException("ServerSyncBridge was used before successful initialization.");
 
-            return sync;
+            return _sync;
         }
     }
 }

@@ -195,9 +195,10 @@ namespace ElriVan
         {
             try
             {
-                // The returned category is overwritten by TryGetResolvedCategory; the call is kept
-                // for its side effect of registering the category.
-                var category = SyrinoBuildMenuCompat.GetOrCreateSyrinoCategory(Piece.PieceCategory.Misc);
+                // The call registers the category; the id logged is the one TryGetResolvedCategory
+                // reports.
+                SyrinoBuildMenuCompat.GetOrCreateSyrinoCategory(Piece.PieceCategory.Misc);
+                Piece.PieceCategory category;
                 if (Log != null && SyrinoBuildMenuCompat.TryGetResolvedCategory(out category))
                     Log.LogInfo("Syrino category startup registration complete: id=" + (int)category + ", provider=" + SyrinoBuildMenuCompat.GetProviderDescription() + ".");
             }
@@ -289,9 +290,10 @@ namespace ElriVan
         {
             try
             {
-                var category = SyrinoBuildMenuCompat.RefreshSyrinoCategory(Piece.PieceCategory.Misc);
+                SyrinoBuildMenuCompat.RefreshSyrinoCategory(Piece.PieceCategory.Misc);
                 buildPieceBuilder.PrepareLoadedPrefabs(modResourceLoader.buildPrefabs);
                 SyrinoBuildMenuCompat.RequestCategoryUiRefresh();
+                Piece.PieceCategory category;
                 if (Log != null && SyrinoBuildMenuCompat.TryGetResolvedCategory(out category))
                     Log.LogInfo("Syrino build category prepared " + phase + ": id=" + (int)category + ", provider=" + SyrinoBuildMenuCompat.GetProviderDescription() + ", loadedPieces=" + modResourceLoader.buildPrefabs.Count + ".");
             }

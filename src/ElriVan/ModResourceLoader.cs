@@ -25,12 +25,12 @@ public class ModResourceLoader
     private readonly Dictionary<int, string> _sceneHashNames = new Dictionary<int, string>();
     private readonly EffectReferenceMapper _effectReferenceMapper = new EffectReferenceMapper();
 
-    private static readonly System.Reflection.FieldInfo ObjectDbBuildPiecesField =
+    private static readonly FieldInfo ObjectDbBuildPiecesField =
         typeof(ObjectDB).GetField(
             "m_buildPieces",
-            System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.NonPublic |
-            System.Reflection.BindingFlags.Public);
+            BindingFlags.Instance |
+            BindingFlags.NonPublic |
+            BindingFlags.Public);
     private static bool _loggedMissingObjectDbBuildPiecesField;
 
     private static readonly string[] HammerNames = new string[] {
@@ -446,8 +446,7 @@ public class ModResourceLoader
         // SetupRavenGuide returns at once.
         for (int i = 0; i < registeredBuildPrefabs.Count; i++)
         {
-            GameObject gameObject = registeredBuildPrefabs[i];
-            SetupRavenGuide(gameObject, ravenPrefab);
+            SetupRavenGuide(registeredBuildPrefabs[i], ravenPrefab);
         }
 
         AddBuildPrefabsToPieceTable(hammerPieceTable, registeredBuildPrefabs);

@@ -583,10 +583,9 @@ namespace ElriVan
                 materialsInPrefabs.Add(material);
             }
 
-            MaterialRegistration ignored;
             // Registration is attempted every time, so a material first seen with a non-dummy
             // shader is not retried later unless it gains a dummy name.
-            TryGetOrCreateMaterialRegistration(material, out ignored);
+            TryGetOrCreateMaterialRegistration(material, out _);
         }
 
         private static bool TryGetOrCreateMaterialRegistration(Material material, out MaterialRegistration registration)
